@@ -77,7 +77,7 @@ public static class Building
             for (int j = 0; j <= 2; j++)
                 switch (world.Terrain.LevelAt(new Vector2((x + j * 0.5f) * t, (y + i * 0.5f) * t)))
                 {
-                    case Level.Water or Level.Shallows:
+                    case Level.Low:
                         return false;
                 }
         return true;

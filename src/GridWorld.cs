@@ -51,7 +51,7 @@ public sealed class GridWorld
             // Pushing out of trunks happens before the checks, so the checks judge the position
             // that would actually be returned.
             p = Trees.PushOutOfTrunks(p, 22f);
-            if (Terrain.LevelAt(p) is Level.Sand or Level.Grass
+            if (Terrain.LevelAt(p) is Level.Ground
                 && !Terrain.BlocksCircle(p, 30f)
                 && Structures.PushOut(p, 22f) == p)
                 return p;
