@@ -31,11 +31,11 @@ Console.WriteLine($"3. after a second walking right: ({position.X:0}, {position.
 // 4. A wall on the first tile two tiles from the player that allows one: checked, built, checked again
 // and taken down.
 var here = Building.TileAt(position);
-var ring = from dy in Enumerable.Range(-2, 5) from dx in Enumerable.Range(-2, 5)
-           where Math.Max(Math.Abs(dx), Math.Abs(dy)) == 2 select (here.X + dx, here.Y + dy);
-var (tx, ty) = ring.FirstOrDefault(t => Building.Check(world, t.Item1, t.Item2, StructureKind.Wall, position, [position])
-                                        == BuildCheck.Ok, ring.First());
-var check = Building.Check(world, tx, ty, StructureKind.Wall, position, [position]);
+var ring = (from dy in Enumerable.Range(-2, 5) from dx in Enumerable.Range(-2, 5)
+            where Math.Max(Math.Abs(dx), Math.Abs(dy)) == 2
+            select (X: here.X + dx, Y: here.Y + dy,
+                    Check: Building.Check(world, here.X + dx, here.Y + dy, StructureKind.Wall, position, [position]))).ToList();
+var (tx, ty, check) = ring.FirstOrDefault(t => t.Check == BuildCheck.Ok, ring[0]);
 Console.Write($"4. wall at tile ({tx}, {ty}): {check}");
 if (check == BuildCheck.Ok)
 {

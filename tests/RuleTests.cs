@@ -58,6 +58,23 @@ public class RuleTests
     }
 
     [Fact]
+    public void PlayerIsPushedOutOfATrunkItWalksInto()
+    {
+        const float reach = PlayerMovement.Radius + TreeMap.TrunkRadius;
+        var trunk = World.Trees.Trees.Select(t => new Vector2(t.X, t.Y)).First(t => Enumerable.Range(1, 5)
+            .All(i => !World.Terrain.BlocksCircle(t - new Vector2(i * 20f, 0f), PlayerMovement.Radius)));
+        var position = trunk - new Vector2(100f, 0f);
+        var nearest = float.MaxValue;
+        for (int tick = 0; tick < 10; tick++)
+        {
+            position = PlayerMovement.Step(position, Vector2.UnitX, 0.05f, World);
+            nearest = Math.Min(nearest, Vector2.Distance(position, trunk));
+        }
+
+        Assert.InRange(nearest, reach - 0.01f, reach + 0.01f);
+    }
+
+    [Fact]
     public void PlayerCannotWalkIntoAWallOrOutOfTheWorld()
     {
         var world = new GridWorld(64, 64, 42);
