@@ -13,11 +13,11 @@ public static class Building
     public const float Reach = 416f;   // six and a half tiles
 
     public static (int X, int Y) TileAt(Vector2 position)
-        => ((int)MathF.Floor(position.X / 64f),
-            (int)MathF.Floor(position.Y / 64f));
+        => ((int)MathF.Floor(position.X / GridWorld.TileSize),
+            (int)MathF.Floor(position.Y / GridWorld.TileSize));
 
     public static Vector2 TileCentre(int x, int y)
-        => new((x + 0.5f) * 64f, (y + 0.5f) * 64f);
+        => new((x + 0.5f) * GridWorld.TileSize, (y + 0.5f) * GridWorld.TileSize);
     public static BuildCheck Check(GridWorld world, int x, int y, StructureKind kind,
         Vector2 builder, IEnumerable<Vector2> players)
     {
@@ -59,7 +59,7 @@ public static class Building
             {
                 var t = world.Trees.Trees[i];
                 // Disc against square, not two radii.
-                if (CircleTouchesTile(new Vector2(t.X, t.Y), 10f, x, y)) return true;
+                if (CircleTouchesTile(new Vector2(t.X, t.Y), TreeMap.TrunkRadius, x, y)) return true;
             }
         }
         return false;
@@ -71,7 +71,7 @@ public static class Building
     /// </summary>
     private static bool BuildableGround(GridWorld world, int x, int y)
     {
-        const float t = 64f;
+        const float t = GridWorld.TileSize;
         // Samples at 0, 32 and 64 px on each axis, so corners and edges of the tile count too.
         for (int i = 0; i <= 2; i++)
             for (int j = 0; j <= 2; j++)
@@ -85,8 +85,8 @@ public static class Building
 
     private static bool CircleTouchesTile(Vector2 centre, float radius, int x, int y)
     {
-        var origin = new Vector2(x * 64f, y * 64f);
-        var closest = Vector2.Clamp(centre, origin, origin + new Vector2(64f));
+        var origin = new Vector2(x * GridWorld.TileSize, y * GridWorld.TileSize);
+        var closest = Vector2.Clamp(centre, origin, origin + new Vector2(GridWorld.TileSize));
         // Strict less-than: a circle just touching the edge does not count as overlapping.
         return Vector2.DistanceSquared(centre, closest) < radius * radius;
     }

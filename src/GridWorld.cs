@@ -50,10 +50,10 @@ public sealed class GridWorld
                                   Vector2.Zero, PixelSize);
             // Pushing out of trunks happens before the checks, so the checks judge the position
             // that would actually be returned.
-            p = Trees.PushOutOfTrunks(p, 22f);
+            p = Trees.PushOutOfTrunks(p, PlayerMovement.Radius);
             if (Terrain.LevelAt(p) is Level.Ground
                 && !Terrain.BlocksCircle(p, 30f)
-                && Structures.PushOut(p, 22f) == p)
+                && Structures.PushOut(p, PlayerMovement.Radius) == p)
                 return p;
         }
 

@@ -64,8 +64,7 @@ public sealed class StructureMap
     /// </remarks>
     public Vector2 PushOut(Vector2 position, float radius)
     {
-        // Tile size in pixels; it must match the 64 used in Building.
-        const float t = 64f;
+        const float t = GridWorld.TileSize;
         for (int pass = 0; pass < 2; pass++)
         {
             // Only tiles under the circle's bounding box are examined.
