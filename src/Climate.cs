@@ -81,9 +81,9 @@ public sealed class Climate
         {
             long idx = (long)(Time / SeasonSec);
             float elapsed = (float)(Time % SeasonSec);
-            // Casting through byte assumes Season has exactly four members in cycle order.
-            var current = (Season)(byte)(idx % 4);
-            var next = (Season)(byte)((idx + 1) % 4);
+            // The modulo assumes Season has exactly four members in cycle order.
+            var current = (Season)(idx % 4);
+            var next = (Season)((idx + 1) % 4);
 
             // Zero until the last 180 s of the season, then rising linearly to 1 at its end; at
             // elapsed 2310, blend is (2310 - 2220) / 180 = 0.5.
@@ -102,9 +102,8 @@ public sealed class Climate
     /// </summary>
     public float Intensity(WeatherKind kind)
     {
-        var events = EventsThisWeek(kind);
         float best = 0f;
-        foreach (var (start, end) in events)
+        foreach (var (start, end) in EventsThisWeek(kind))
         {
             if (Time < start || Time > end) continue;
             // Overlapping events take the strongest value rather than summing, so intensity never
