@@ -1,6 +1,3 @@
-using System.Buffers.Binary;
-using Terrarium.Shared;
-
 namespace Terrarium.Shared;
 
 /// <summary>

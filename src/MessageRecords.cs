@@ -1,6 +1,3 @@
-using System.Numerics;
-using LiteNetLib.Utils;
-
 namespace Terrarium.Shared;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using System.Numerics;
-
 namespace Terrarium.Shared;
 
 /// <summary>
